@@ -26,13 +26,16 @@ check "--cancel stops the running command" 130 "cancelled" mono "$C" sleep 30
 wait
 # Under Mono the client sees Ctrl+C only on a terminal; its console asks the terminal for the
 # cursor and waits about a second for an answer, so the key comes after three. script's own exit
-# code is lost when the client ends before script's input does, so the client's is echoed.
+# code is lost when the client ends before script's input does, so the client's is echoed, by
+# bash: sh (dash), script's shell when SHELL is unset, dies of the Ctrl+C the client handles.
 check "Ctrl+C cancels and relays the answer" 0 "*cancelled*exit 130*" \
-    script -qec "mono '$C' sleep 30; echo exit \$?" /dev/null < <(sleep 3; printf '\003'; sleep 2)
+    env SHELL="$BASH" script -qec "mono '$C' sleep 30; echo exit \$?" /dev/null \
+    < <(sleep 3; printf '\003'; sleep 2)
 # A folder where the marker goes keeps the server's command running: the second Ctrl+C ends the
 # client (Mono's exit code 58, about a second later) while the command finishes on its own.
 check "a second Ctrl+C ends the client" 0 "*cancelling the command*exit 58*" \
-    script -qec "mono '$C' sleep 10; echo exit \$?" /dev/null < <(sleep 3; mkdir "$LOCALAPPDATA/BiggSkyCLI/cancel"
+    env SHELL="$BASH" script -qec "mono '$C' sleep 10; echo exit \$?" /dev/null \
+    < <(sleep 3; mkdir "$LOCALAPPDATA/BiggSkyCLI/cancel"
         sleep 0.5; printf '\003'; sleep 0.5; printf '\003'; sleep 4)
 rmdir "$LOCALAPPDATA/BiggSkyCLI/cancel"
 check "no command: usage" 2 "Usage: BiggSkyClient*" mono "$C"
