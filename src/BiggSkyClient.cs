@@ -60,7 +60,15 @@ internal class BiggSkyClient
             else if (al == "--cancel")        cancelOnly = true;
             else if (al == "--shutdown")      shutdown = true;
             else if (al == "--cli" && i + 1 < argv.Length) cliPath = argv[++i];
-            else if (al == "--start-timeout" && i + 1 < argv.Length) timeout = int.Parse(argv[++i]);
+            else if (al == "--start-timeout" && i + 1 < argv.Length)
+            {
+                // A value that isn't a whole number of seconds (or is out of range) is a usage error.
+                if (!int.TryParse(argv[++i], out timeout))
+                {
+                    Console.Error.WriteLine("BiggSkyClient: --start-timeout needs a whole number of seconds.");
+                    return 2;
+                }
+            }
             else args.Add(a);
         }
 

@@ -52,6 +52,8 @@ check "--cli wins; a server that ends at start" 1 "*(/bin/false)*stopped at star
     env LOCALAPPDATA="$NONE" BIGGSKY_CLI="$T/mute" mono "$C" --cli /bin/false echo x
 check "BIGGSKY_CLI wins; no answer in --start-timeout" 1 "*($T/mute)*did not answer within 1 s." \
     env LOCALAPPDATA="$NONE" BIGGSKY_CLI="$T/mute" mono "$C" --start-timeout 1 echo x
+check "--start-timeout that isn't a number: usage error" 2 "*--start-timeout needs a whole number*" \
+    env LOCALAPPDATA="$NONE" mono "$C" --start-timeout 1x echo x
 check "BiggSkyCLI.exe not found" 1 "*BiggSkyCLI.exe not found*" \
     env -u BIGGSKY_CLI -u ProgramFiles LOCALAPPDATA="$NONE" mono "$T/alone/BiggSkyClient.exe" echo x
 check "--NO-START with none running" 1 "*no BiggSkyCLI server is running*" env LOCALAPPDATA="$NONE" mono "$C" --NO-START echo x
