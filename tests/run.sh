@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# One test a job of ../shared/JOBS.md, then the branches they rest on, all through the built
+# One test for each use of the client, then the branches they rest on, all through the built
 # bin/BiggSkyClient.exe and the stand-in server beside it. Run after the build, from the repo root.
 C=$PWD/bin/BiggSkyClient.exe
 T=$(mktemp -d)
@@ -16,7 +16,7 @@ check() {
     else fail=$((fail + 1)); printf 'FAIL %s: exit %s, output:\n%s\n' "$name" "$got" "$out"; fi
 }
 
-# The jobs
+# Each use of the client
 check "auto-start, then run a command" 0 "*starting the BiggSkyCLI server*ready*a b c" mono "$C" echo a "b c"
 check "run: the server sees the client's folder" 0 "$T" sh -c "cd '$T' && mono '$C' pwd"
 check "--status hides the token" 0 '{"event":"info","topic":"serve","running":true,"port":*}' mono "$C" --STATUS
